@@ -158,6 +158,34 @@ namespace ClientInformationTool.Modules
 		}
 
 		/// <summary>
+		/// Writes one object for the file, keyed by its full path when dumpSubDirectories is set and
+		/// by its name otherwise.
+		/// </summary>
+		protected void DumpFileVersion(IDestinationMetadata writer, FileInfo file, bool dumpSubDirectories)
+		{
+			using var sha512 = SHA512.Create();
+			Span<char> hashBuffer = stackalloc char[128];
+
+			writer.WriteStartObject(dumpSubDirectories ? file.FullName : file.Name);
+			DumpFileVersion(writer, file, sha512, new byte[81920], hashBuffer);
+			writer.WriteEndObject();
+		}
+
+		/// <summary>
+		/// Writes one object for the folder, keyed by its full path when fullPath is set and by its
+		/// name otherwise; a missing folder gives an empty object.
+		/// </summary>
+		protected void DumpFileVersions(IDestinationMetadata writer, DirectoryInfo source, bool dumpSubDirectories, bool fullPath)
+		{
+			using var sha512 = SHA512.Create();
+			Span<char> hashBuffer = stackalloc char[128];
+
+			writer.WriteStartObject(fullPath ? source.FullName : source.Name);
+			DumpFileVersions(writer, source, dumpSubDirectories, sha512, new byte[81920], hashBuffer);
+			writer.WriteEndObject();
+		}
+
+		/// <summary>
 		/// The hash object and both buffers are shared by all files in the walk, so this must not
 		/// run on several threads at once with the same instances.
 		/// </summary>
@@ -382,6 +410,40 @@ namespace ClientInformationTool.Modules
 			}
 
 			guid = null;
+			return false;
+		}
+
+		/// <summary>
+		/// The inverse of TryConvertInstallerCodeToGUID: accepts only 38-character GUIDs with braces;
+		/// anything else returns false with a null installerCode.
+		/// </summary>
+		protected bool TryConvertGUIDToInstallerCode(ReadOnlySpan<char> guid, out string installerCode)
+		{
+			if (guid.Length == 38)
+			{
+				// Braces and dashes are dropped, leaving the 32 hex digits.
+				Span<char> digits = stackalloc char[32];
+				for (int j = 1, k = 0; j < guid.Length - 1 && k < digits.Length; j++)
+				{
+					if (guid[j] != '-')
+					{
+						digits[k++] = guid[j];
+					}
+				}
+
+				// The mapping table is its own inverse.
+				Span<char> result = stackalloc char[32];
+				for (int j = 0; j < result.Length; j++)
+				{
+					result[j] = digits[GUIDInstallerCodeMapping[j]];
+				}
+
+				installerCode = new string(result);
+
+				return true;
+			}
+
+			installerCode = null;
 			return false;
 		}
 

@@ -22,9 +22,10 @@ namespace ClientInformationTool.Modules
         {
             foreach (var source in sources)
             {
-                // Dropping the drive colon turns "C:\Data" into "included\C\Data", so rooted paths
-                // become relative paths inside the package.
-                CopyFiles(destination, Path.Combine("included", source.FullName.Replace(":", "")), source, true);
+                // Dropping the drive colon and a leading separator turns "C:\Data" into
+                // "included\C\Data" and "/data" into "included/data", so rooted paths become
+                // relative paths inside the package.
+                CopyFiles(destination, Path.Combine("included", source.FullName.Replace(":", "").TrimStart(Path.DirectorySeparatorChar)), source, true);
             }
         }
     }

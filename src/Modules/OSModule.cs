@@ -5,7 +5,9 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
+using System.Runtime.Intrinsics.X86;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 
 namespace ClientInformationTool.Modules
 {
@@ -527,6 +529,71 @@ namespace ClientInformationTool.Modules
                 }
             }
             writer.WriteEndArray();
+        }
+
+        /// <summary>
+        /// Writes the vendor, the brand name and the feature bits of an x86 processor; other
+        /// processors leave the object empty. Each register is labelled with its leaf, e.g.
+        /// "7.0.EBX:5 (AVX2 Instruction Set)".
+        /// </summary>
+        private void BuildCPUID(IDestinationMetadata writer)
+        {
+            if (!X86Base.IsSupported)
+            {
+                return;
+            }
+
+            // Registers hold four ASCII characters each, lowest byte first.
+            Span<byte> text = stackalloc byte[48];
+
+            var (maxLeaf, ebx, ecx, edx) = X86Base.CpuId(0, 0);
+            BinaryPrimitives.WriteInt32LittleEndian(text, ebx);
+            BinaryPrimitives.WriteInt32LittleEndian(text.Slice(4), edx);
+            BinaryPrimitives.WriteInt32LittleEndian(text.Slice(8), ecx);
+            writer.WriteValue("vendor", Encoding.ASCII.GetString(text.Slice(0, 12)));
+
+            var maxExtendedLeaf = (uint)X86Base.CpuId(unchecked((int)0x80000000), 0).Eax;
+            if (maxExtendedLeaf >= 0x80000004)
+            {
+                for (int i = 0; i < 3; i++)
+                {
+                    var (a, b, c, d) = X86Base.CpuId(unchecked((int)0x80000002) + i, 0);
+                    BinaryPrimitives.WriteInt32LittleEndian(text.Slice(i * 16), a);
+                    BinaryPrimitives.WriteInt32LittleEndian(text.Slice(i * 16 + 4), b);
+                    BinaryPrimitives.WriteInt32LittleEndian(text.Slice(i * 16 + 8), c);
+                    BinaryPrimitives.WriteInt32LittleEndian(text.Slice(i * 16 + 12), d);
+                }
+                writer.WriteValue("name", Encoding.ASCII.GetString(text).Trim('\0', ' '));
+            }
+
+            writer.WriteStartArray("features");
+            if (maxLeaf >= 1)
+            {
+                (_, _, ecx, edx) = X86Base.CpuId(1, 0);
+                CPUIDFeatureBitsToString(writer, edx, CPUID_1_EDX, "1.EDX");
+                CPUIDFeatureBitsToString(writer, ecx, CPUID_1_ECX, "1.ECX");
+            }
+            if (maxLeaf >= 7)
+            {
+                (var maxSubLeaf, ebx, ecx, edx) = X86Base.CpuId(7, 0);
+                CPUIDFeatureBitsToString(writer, ebx, CPUID_7_0_EBX, "7.0.EBX");
+                CPUIDFeatureBitsToString(writer, ecx, CPUID_7_0_ECX, "7.0.ECX");
+                CPUIDFeatureBitsToString(writer, edx, CPUID_7_0_EDX, "7.0.EDX");
+                if (maxSubLeaf >= 1)
+                {
+                    (var eax, ebx, _, edx) = X86Base.CpuId(7, 1);
+                    CPUIDFeatureBitsToString(writer, eax, CPUID_7_1_EAX, "7.1.EAX");
+                    CPUIDFeatureBitsToString(writer, ebx, CPUID_7_1_EBX, "7.1.EBX");
+                    CPUIDFeatureBitsToString(writer, edx, CPUID_7_1_EDX, "7.1.EDX");
+                }
+            }
+            if (maxExtendedLeaf >= 0x80000001)
+            {
+                (_, _, ecx, edx) = X86Base.CpuId(unchecked((int)0x80000001), 0);
+                CPUIDFeatureBitsToString(writer, edx, CPUID_80000001_EDX, "80000001.EDX");
+                CPUIDFeatureBitsToString(writer, ecx, CPUID_80000001_ECX, "80000001.ECX");
+            }
+            writer.WriteEndArray(); // features
         }
 
         /// <summary>

@@ -175,9 +175,9 @@ namespace ClientInformationTool.Modules
             {
                 var values = reg.EnumerateValues().ToList();
 
-                // The product code is read from the second value under the upgrade code, so fewer
-                // than two values count as not installed.
-                if (values.Count > 1 && TryConvertInstallerCodeToGUID(values[1].Item1, out var productCode))
+                // Each value's name under the upgrade code is a packed product code; the first one
+                // is read, so a key without values counts as not installed.
+                if (values.Count > 0 && TryConvertInstallerCodeToGUID(values[0].Item1, out var productCode))
                 {
                     if (TryGetSystemRegistry(Path.Combine(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\", productCode), out reg) && reg.TryGetValue<string>("UninstallString", out var uninstaller))
                     {
