@@ -338,7 +338,7 @@ namespace ClientInformationTool.Modules
 				CreateNoWindow = true,
 				UseShellExecute = false,
 			};
-			var process = new Process() { StartInfo = startInfo };
+			using var process = new Process() { StartInfo = startInfo };
 
 			var output = new StringBuilder();
 			var error = new StringBuilder();

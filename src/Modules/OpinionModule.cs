@@ -265,7 +265,7 @@ namespace ClientInformationTool.Modules
                 {
                     // Loading an executable this way reads its Authenticode signer certificate; an
                     // unsigned or unreadable file ends in the catch below.
-                    var certificate = new X509Certificate2(app.Item1.FullName);
+                    using var certificate = new X509Certificate2(app.Item1.FullName);
 
                     writer.WriteStartObject("certificate");
                     writer.WriteValue("subject", certificate.Subject);
@@ -321,7 +321,7 @@ namespace ClientInformationTool.Modules
         {
             if (forceEvaluation)
             {
-                var stm = new X509Store(StoreName.TrustedPublisher, StoreLocation.LocalMachine);
+                using var stm = new X509Store(StoreName.TrustedPublisher, StoreLocation.LocalMachine);
                 stm.Open(OpenFlags.ReadOnly);
 
                 foreach (var cert in stm.Certificates)
@@ -334,7 +334,7 @@ namespace ClientInformationTool.Modules
 
                 stm.Close();
 
-                var stu = new X509Store(StoreName.TrustedPublisher, StoreLocation.CurrentUser);
+                using var stu = new X509Store(StoreName.TrustedPublisher, StoreLocation.CurrentUser);
                 stu.Open(OpenFlags.ReadOnly);
 
                 foreach (var cert in stu.Certificates)

@@ -28,9 +28,14 @@ namespace ClientInformationTool.Modules
                         writer.WriteStartArray("groups");
                         foreach (IdentityReference group in WindowsIdentity.GetCurrent().Groups!)
                         {
-                            // Groups whose SID can't be mapped to an account name give no
-                            // NTAccount and are left out.
-                            NTAccount? account = group.Translate(typeof(NTAccount)) as NTAccount;
+                            // Groups whose SID can't be mapped to an account name throw
+                            // IdentityNotMappedException and are left out.
+                            NTAccount? account = null;
+                            try
+                            {
+                                account = group.Translate(typeof(NTAccount)) as NTAccount;
+                            }
+                            catch (IdentityNotMappedException) { }
                             if (account is not null)
                             {
                                 writer.WriteArrayValue(account.Value);
