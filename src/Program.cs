@@ -37,18 +37,18 @@ internal class Program
             var destination = new ZIPDestination(arguments.Destination);
             // The same list instance is handed to both modules that take it. The array order below
             // is the order in which they run.
-            var logFiles = new List<(FileInfo destination, FileVersionInfo logFile)>();
+            var binaries = new List<(FileInfo file, FileVersionInfo version)>();
             var modules = new IModule[]
             {
                 new OSModule(),
                 new EvnerixModule(),
-                new FolioClientModule(logFiles),
+                new FolioClientModule(binaries),
                 new OSLogsModule(),
                 new OfficeModule(),
                 new ApplicationsModule(),
                 new BrowserModule(),
                 new UserModule(),
-                new OpinionModule(logFiles),
+                new OpinionModule(binaries),
             };
 
             using (destination)
