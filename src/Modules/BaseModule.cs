@@ -158,15 +158,15 @@ namespace ClientInformationTool.Modules
 		}
 
 		/// <summary>
-		/// Writes one object for the file, keyed by its full path when dumpSubDirectories is set and
-		/// by its name otherwise.
+		/// Writes one object for the file, keyed by its full path when fullPath is set and by its
+		/// name otherwise.
 		/// </summary>
-		protected void DumpFileVersion(IDestinationMetadata writer, FileInfo file, bool dumpSubDirectories)
+		protected void DumpFileVersion(IDestinationMetadata writer, FileInfo file, bool fullPath)
 		{
 			using var sha512 = SHA512.Create();
 			Span<char> hashBuffer = stackalloc char[128];
 
-			writer.WriteStartObject(dumpSubDirectories ? file.FullName : file.Name);
+			writer.WriteStartObject(fullPath ? file.FullName : file.Name);
 			DumpFileVersion(writer, file, sha512, new byte[81920], hashBuffer);
 			writer.WriteEndObject();
 		}

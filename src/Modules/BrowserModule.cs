@@ -35,7 +35,7 @@ namespace ClientInformationTool.Modules
 				var path = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Internet Explorer\iexplore.exe"));
 				if (path.Exists)
 				{
-					DumpFileVersion(writer, path, dumpSubDirectories: true);
+					DumpFileVersion(writer, path, fullPath: true);
 				}
 
 				// On a 32-bit system the x86 folder is the same as Program Files, so this step is
@@ -45,7 +45,7 @@ namespace ClientInformationTool.Modules
 					path = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Internet Explorer\iexplore.exe"));
 					if (path.Exists)
 					{
-						DumpFileVersion(writer, path, dumpSubDirectories: true);
+						DumpFileVersion(writer, path, fullPath: true);
 					}
 				}
 			}
@@ -124,7 +124,7 @@ namespace ClientInformationTool.Modules
 				var path = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Google\Chrome\Application\chrome.exe"));
 				if (path.Exists)
 				{
-					DumpFileVersion(writer, path, dumpSubDirectories: true);
+					DumpFileVersion(writer, path, fullPath: true);
 				}
 
 				if (Environment.Is64BitOperatingSystem)
@@ -132,7 +132,7 @@ namespace ClientInformationTool.Modules
 					path = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Google\Chrome\Application\chrome.exe"));
 					if (path.Exists)
 					{
-						DumpFileVersion(writer, path, dumpSubDirectories: true);
+						DumpFileVersion(writer, path, fullPath: true);
 					}
 				}
 
@@ -141,7 +141,7 @@ namespace ClientInformationTool.Modules
 				path = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Google\Chrome\Application\chrome.exe"));
 				if (path.Exists)
 				{
-					DumpFileVersion(writer, path, dumpSubDirectories: true);
+					DumpFileVersion(writer, path, fullPath: true);
 				}
 			}
 			writer.WriteEndObject();
@@ -208,7 +208,7 @@ namespace ClientInformationTool.Modules
 				var path = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Microsoft\Edge\Application\msedge.exe"));
 				if (path.Exists)
 				{
-					DumpFileVersion(writer, path, dumpSubDirectories: true);
+					DumpFileVersion(writer, path, fullPath: true);
 				}
 
 				if (Environment.Is64BitOperatingSystem)
@@ -216,7 +216,7 @@ namespace ClientInformationTool.Modules
 					path = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Microsoft\Edge\Application\msedge.exe"));
 					if (path.Exists)
 					{
-						DumpFileVersion(writer, path, dumpSubDirectories: true);
+						DumpFileVersion(writer, path, fullPath: true);
 					}
 				}
 			}
@@ -283,7 +283,7 @@ namespace ClientInformationTool.Modules
 				var path = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Mozilla Firefox\firefox.exe"));
 				if (path.Exists)
 				{
-					DumpFileVersion(writer, path, dumpSubDirectories: true);
+					DumpFileVersion(writer, path, fullPath: true);
 				}
 
 				if (Environment.Is64BitOperatingSystem)
@@ -291,7 +291,7 @@ namespace ClientInformationTool.Modules
 					path = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Mozilla Firefox\firefox.exe"));
 					if (path.Exists)
 					{
-						DumpFileVersion(writer, path, dumpSubDirectories: true);
+						DumpFileVersion(writer, path, fullPath: true);
 					}
 				}
 			}
