@@ -120,7 +120,7 @@ internal class ApplicationsModule : BaseModule
                 {
                     // In OpenWithProgids the value names are the ProgIDs; the value data is
                     // ignored.
-                    progIDs.Add(childValue.Item1.ToString()!);
+                    progIDs.Add(childValue.Item1);
                 }
             }
         }
@@ -129,14 +129,14 @@ internal class ApplicationsModule : BaseModule
         {
             if (key.HasValue)
             {
-                progIDs.Add(key.Value!);
+                progIDs.Add(key.Value);
             }
 
             if (key.TryGetSubKey("OpenWithProgids", out var childKey))
             {
                 foreach (var childValue in childKey.EnumerateValues())
                 {
-                    progIDs.Add(childValue.Item1.ToString()!);
+                    progIDs.Add(childValue.Item1);
                 }
             }
         }
@@ -180,23 +180,21 @@ internal class ApplicationsModule : BaseModule
         if (!string.IsNullOrWhiteSpace(openCommand))
         {
             writer.WriteStartObject("open");
-            // The "?? string.Empty" only satisfies nullability, since the check above already
-            // excludes null.
-            this.BuildFileTypeCommand(writer, openCommand ?? string.Empty);
+            this.BuildFileTypeCommand(writer, openCommand);
             writer.WriteEndObject();
         }
 
         if (!string.IsNullOrWhiteSpace(printCommand))
         {
             writer.WriteStartObject("print");
-            this.BuildFileTypeCommand(writer, printCommand ?? string.Empty);
+            this.BuildFileTypeCommand(writer, printCommand);
             writer.WriteEndObject();
         }
 
         if (!string.IsNullOrWhiteSpace(printToCommand))
         {
             writer.WriteStartObject("printto");
-            this.BuildFileTypeCommand(writer, printToCommand ?? string.Empty);
+            this.BuildFileTypeCommand(writer, printToCommand);
             writer.WriteEndObject();
         }
     }
@@ -261,14 +259,14 @@ internal class ApplicationsModule : BaseModule
         {
             if (key.HasValue)
             {
-                progIDs.Add(key.Value!);
+                progIDs.Add(key.Value);
             }
 
             if (key.TryGetSubKey("OpenWithProgids", out var childKey))
             {
                 foreach (var childValue in childKey.EnumerateValues())
                 {
-                    progIDs.Add(childValue.Item1.ToString()!);
+                    progIDs.Add(childValue.Item1);
                 }
             }
 
